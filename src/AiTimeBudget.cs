@@ -110,6 +110,39 @@ internal static class AiTimeBudget
             tickStart = Stopwatch.GetTimestamp();
     }
 
+    // What Status says; constants, so a tick allocates nothing.
+    const string StatusOff = "off this frame";
+    const string StatusWithin = "within budget";
+    const string StatusCut = "stopped the AI queue early";
+
+    public static void TickPostfix()
+    {
+        // Only the outermost tick started inside the scheduler ends a timed span.
+        if (!InScheduler || depth == 0) return;
+        if (--depth > 0) return;
+        spentMs += (Stopwatch.GetTimestamp() - tickStart) * 1000.0 / Stopwatch.Frequency;
+        if (!active || cb == null) { Status = StatusOff; return; }
+        if (cut) return;
+        if (spentMs < PerfConfig.AiFrameBudgetMs.Value) { Status = StatusWithin; return; }
+        try
+        {
+            // The scheduler runs while executionsThisFrame < AITicksPerFrame and counts this
+            // decision after it returns, so a limit of the decisions run before this one stops it
+            // after this one; never below 1. When this was the last one anyway, nothing is cut.
+            int before = cb.executionsThisFrame;
+            int current = cb.AITicksPerFrame;
+            if (before + 1 >= current) { Status = StatusWithin; return; }
+            int limit = Math.Max(1, before);
+            restore = current;
+            cb.AITicksPerFrame = limit;
+            cut = true;
+            WindowCuts++;
+            SesCuts[Runner.OptimizationsOn ? 1 : 0]++;
+            Status = StatusCut;
+        }
+        catch (Exception e) { Runner.ReportError("ai-budget-cut", e); }
+    }
+
     public static void LatePrefix() => InLateUpdate = true;
     public static void LatePostfix() => InLateUpdate = false;
 

@@ -502,7 +502,7 @@ namespace SODPerformance
         internal static readonly List<Spike> Recent = new List<Spike>();
         private const int Keep = 300;
         internal static readonly long[] SesCount = new long[2];
-        internal static readonly Dictionary<string, (int count, double worstMs)>[] ByCause =
+        internal static readonly Dictionary<string, (int count, double totalMs)>[] ByCause =
             { new Dictionary<string, (int, double)>(), new Dictionary<string, (int, double)>() };
         internal static string LastCause = "";
 
@@ -586,7 +586,7 @@ namespace SODPerformance
             SesCount[state]++;
             var dict = ByCause[state];
             dict.TryGetValue(s.Cause, out var cur);
-            dict[s.Cause] = (cur.count + 1, cur.worstMs + ms);
+            dict[s.Cause] = (cur.count + 1, cur.totalMs + ms);
 
             Recent.Add(s);
             // The oldest entry is dropped past 300, so Recent holds the latest 300 spikes of the
@@ -630,7 +630,7 @@ namespace SODPerformance
         internal readonly List<string> Frame = new List<string>();
 
         // Totals for the session, by goal/action, kept across frames.
-        internal readonly Dictionary<string, (int count, double worst, double total)> ByAction
+        internal readonly Dictionary<string, (int count, double worst, double totalMs)> ByAction
             = new Dictionary<string, (int, double, double)>();
         internal readonly Dictionary<string, int> ByContext = new Dictionary<string, int>();
         internal long Total;
@@ -699,7 +699,7 @@ namespace SODPerformance
             string key = goal + " / " + act;
             ByAction.TryGetValue(key, out var cur);
             // e.g. two calls of 12 and 30 ms on one goal and action give (2, 30, 42).
-            ByAction[key] = (cur.count + 1, Math.Max(cur.worst, ms), cur.total + ms);
+            ByAction[key] = (cur.count + 1, Math.Max(cur.worst, ms), cur.totalMs + ms);
             ByContext.TryGetValue(where, out var count);
             ByContext[where] = count + 1;
 

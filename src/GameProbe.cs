@@ -54,6 +54,7 @@ internal static class GameProbe
             RoomHideDefer.Reset();
             BreakerLookup.Reset();
             LightBudget.ResetForNewSession();
+            ShadowTuning.ResetForNewSession();
         }
     }
 

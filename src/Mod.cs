@@ -5,6 +5,7 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
+using Object = UnityEngine.Object;
 
 namespace SODPerformance
 {
@@ -149,5 +150,18 @@ namespace SODPerformance
         /// </summary>
         internal static System.IntPtr Export(string name) =>
             System.Runtime.InteropServices.NativeLibrary.GetExport(Lib, name);
+    }
+
+    /// <summary>
+    /// The exports of sodsampler.native that the plug-in calls, all cdecl. Install returns 0 on
+    /// success; the report export copies up to the given size of UTF-8 text and returns the full
+    /// length.
+    /// </summary>
+    internal static class NativeExports
+    {
+        internal const string CompareInstall = "sod_compare_install";   // int (void* code)
+        internal const string CompareCalls = "sod_compare_calls";       // long long ()
+        internal const string SamplerStart = "sod_sampler_start";       // int (uint threadId, int intervalUs)
+        internal const string SamplerReport = "sod_sampler_report";     // int (byte* buffer, int size)
     }
 }

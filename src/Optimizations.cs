@@ -16,6 +16,45 @@ namespace SODPerformance
 
         private static unsafe delegate* unmanaged[Cdecl]<long> pCalls;
 
+        /// <summary>Comparisons the helper has answered; 0 while it is not installed.</summary>
+        internal static unsafe long Calls => pCalls != null ? pCalls() : 0;
+
+        /// <summary>
+        /// Hands the code address of SoCustomComparison.Equals to the native helper, which
+        /// redirects it to its own comparison. Anything that does not fit leaves the game's code
+        /// alone and keeps the reason in Status.
+        /// </summary>
+        internal static unsafe void Install()
+        {
+            try
+            {
+                if (!Native.Load()) { Off(Native.Error); return; }
+                var klass = Il2CppClassPointerStore<SoCustomComparison>.NativeClassPtr;
+                var method = klass == IntPtr.Zero ? IntPtr.Zero : IL2CPP.il2cpp_class_get_method_from_name(klass, "Equals", 1);
+                if (method == IntPtr.Zero) { Off("SoCustomComparison.Equals not found"); return; }
+                var code = System.Runtime.InteropServices.Marshal.ReadIntPtr(method);
+                // Code shared with other methods (identical bodies folded together) would change
+                // them too.
+                int sharing = CountMethodsAt(code);
+                if (sharing != 1) { Off($"code shared by {sharing} methods"); return; }
+                var install = (delegate* unmanaged[Cdecl]<IntPtr, int>)Native.Export(NativeExports.CompareInstall);
+                var calls = (delegate* unmanaged[Cdecl]<long>)Native.Export(NativeExports.CompareCalls);
+                int rc = install(code);
+                if (rc != 0) { Off("helper refused (code " + rc + ")"); return; }
+                pCalls = calls;
+                Installed = true;
+                Status = "on";
+                Plugin.L.LogInfo("Fast preset compare installed.");
+            }
+            catch (Exception e) { Off(e.GetType().Name + ": " + e.Message); }
+        }
+
+        private static void Off(string reason)
+        {
+            Status = "off: " + reason;
+            Plugin.L.LogInfo("Fast preset compare " + Status);
+        }
+
         // Counts the methods in Assembly-CSharp whose code address (MethodInfo +0) equals the given one.
         private static unsafe int CountMethodsAt(IntPtr code)
         {

@@ -127,7 +127,7 @@ internal static class OtherLightShadows
         return (b > 0 ? n.Substring(0, b) : n).Trim();
     }
 
-    internal static IEnumerable<(string key, int count, float avgFade)> Groups()
+    internal static IEnumerable<(string name, int count, float avgFade)> Groups()
     {
         // Largest groups first. The average is over the original distances, not the applied ones.
         foreach (var g in tracked.Values.GroupBy(e => e.Group).OrderByDescending(g => g.Count()))

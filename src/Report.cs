@@ -270,7 +270,7 @@ namespace SODPerformance
                 sb.AppendLine();
                 sb.AppendLine("Most recent stutters (wait / physics / scripts / render in ms):");
                 // The last 40 entries of Recent, listed last first.
-                foreach (var s in Spikes.Recent.Reverse().Take(40))
+                foreach (var s in Spikes.Recent.AsEnumerable().Reverse().Take(40))
                     sb.AppendLine("  " + Spikes.Describe(s));
             });
 

@@ -11,6 +11,9 @@ namespace SODPerformance
     // =====================================================================
     // Settings
 
+    // How AiGovernor sets CitizenBehaviour.AITicksPerFrame.
+    internal enum AiBudgetMode { Vanilla, Fixed, Adaptive }
+
     internal static class PerfConfig
     {
         internal static ConfigEntry<bool> OptimizationsEnabled;
