@@ -254,12 +254,12 @@ public sealed class CitizenBehaviour : MonoBehaviour
         var room = lc.Room;
         var at = lc.transform.position;
         float sum = 0;
-        for (int i = 0; i < 256; i++)
+        for (int i = 0; i < 64; i++)
         {
-            double a = i * Math.PI * 2 / 256;
+            double a = i * Math.PI * 2 / 64;
             var dir = new Vector3((float)Math.Cos(a), -0.3f, (float)Math.Sin(a));
             float t = 0;
-            while (t < 12f && room.Inside(at + dir * t)) t += 0.1f;
+            while (t < 12f && room.Inside(at + dir * t)) t += 0.25f;
             sum += t;
         }
         return sum;

@@ -623,7 +623,7 @@ internal static class Generator
             cd.citizenDirectory.Add(c);
         }
         var trash = CleanupController.Instance.trash;
-        for (int i = 0; i < CleanupController.Limit - 10; i++) trash.Add(Interactable.Create("Trash"));
+        for (int i = 0; i < CleanupController.Limit + 20; i++) trash.Add(Interactable.Create("Trash"));
     }
 
     /// <summary>Street lamps, a sun and neon signs: lights that no LightController owns.</summary>
