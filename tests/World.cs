@@ -6,7 +6,8 @@ using StandInHost;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One worker thread runs every test, so the thread that loaded the plug-in stays the game's main thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace SODPerformance.Tests;
 
@@ -22,7 +23,11 @@ internal static class World
 
     internal static void Start()
     {
-        if (started) return;
+        if (started)
+        {
+            Assert.Equal(LoadProfiler.MainThreadId, Environment.CurrentManagedThreadId);
+            return;
+        }
         started = true;
         Root = Path.Combine(Path.GetTempPath(), "sodperf-tests-" + Environment.ProcessId);
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
@@ -39,6 +44,8 @@ internal static class World
     {
         CityConstructor.NewGame(City, Seed, 120, 40);
         Assert.True(Host.RunUntilPlaying(200), "the city did not load");
+        // The plug-in sees play begin, and closes the load, on the next frame.
+        Assert.True(Until(() => !LoadProfiler.Loading, 10));
     }
 
     internal static void Frames(int n) => Host.Run(n);
