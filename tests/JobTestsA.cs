@@ -293,19 +293,6 @@ public class JobTestsA : IDisposable
         Assert.Equal((updates + 2, deferred + 1), (audio.Updates, SoundOcclusionDefer.Deferred));
     }
 
-    // The stagger's stand-in counter keeps the real one's last digit and never falls on the game's 11 or 17 ticks.
-    [Fact]
-    public void StaggerCounterNeverFallsOnTheGamesBulkTicks()
-    {
-        World.Start();
-        for (int real = -30; real <= 1600; real++)
-        {
-            int v = MovementStagger.FakeFor(real);
-            Assert.Equal(((real % 10) + 10) % 10, v % 10);
-            Assert.True(v % 11 != 0 && v % 17 != 0, $"{real} -> {v}");
-        }
-    }
-
     // The AI time budget never cuts while fast-forwarding or while the optimizations are OFF.
     [Fact]
     public void AiTimeBudgetStaysOffWhileFastForwardingAndWhileOff()

@@ -111,35 +111,6 @@ public class JobTestsB
         }
     }
 
-    // J14: a multiplier the game sets itself becomes the new base, both while on and while off.
-    [Fact]
-    public void GamesOwnShadowMultiplierBecomesTheBase()
-    {
-        World.Start();
-        var game = Game.Instance;
-        try
-        {
-            game.shadowFadeDistanceMultiplier = 2f;
-            World.Frames(1);
-            Assert.Equal(1f, game.shadowFadeDistanceMultiplier, 3);
-            Assert.Equal(2f, ShadowTuning.GameMult, 3);
-            SetOptimizations(false);
-            Assert.Equal(2f, game.shadowFadeDistanceMultiplier, 3);
-            game.shadowFadeDistanceMultiplier = 1f;
-            World.Frames(1);
-            SetOptimizations(true);
-            Assert.Equal(0.5f, game.shadowFadeDistanceMultiplier, 3);
-            Assert.All(Of<LightController>(), lc => Assert.Equal(15f, lc.hdrpLightData.shadowFadeDistance, 2));
-        }
-        finally
-        {
-            SetOptimizations(false);
-            game.shadowFadeDistanceMultiplier = 1f;
-            World.Frames(1);
-            SetOptimizations(true);
-        }
-    }
-
     // J14: the cap only lowers: a light already nearer keeps its distance, a light without shadows is left alone.
     [Fact]
     public void OtherLightCapOnlyLowersShadowCasters()

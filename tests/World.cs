@@ -33,6 +33,7 @@ internal static class World
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
         File.WriteAllText(ConfigPath, Settings);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
         Host.Echo = false;
         Plugin = Host.Boot(Root, typeof(SODPerformance.Plugin).Assembly).Single();
         NewGame();
