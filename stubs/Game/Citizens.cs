@@ -248,18 +248,22 @@ public sealed class CitizenBehaviour : MonoBehaviour
         game.lastShadowsUpdatedCount = done;
     }
 
-    // A small depth map: for each direction, how far the light reaches inside its room.
+    internal const int ShadowMapSize = 48;
+
+    // A depth map from the light: for each direction of a grid over the sphere, how far the light
+    // reaches inside its room.
     private static float RenderShadowMap(LightController lc)
     {
         var room = lc.Room;
         var at = lc.transform.position;
         float sum = 0;
-        for (int i = 0; i < 64; i++)
+        for (int i = 0; i < ShadowMapSize * ShadowMapSize; i++)
         {
-            double a = i * Math.PI * 2 / 64;
-            var dir = new Vector3((float)Math.Cos(a), -0.3f, (float)Math.Sin(a));
+            double azimuth = i % ShadowMapSize * Math.PI * 2 / ShadowMapSize;
+            double elevation = (i / ShadowMapSize + 0.5) * Math.PI / ShadowMapSize - Math.PI / 2;
+            var dir = new Vector3((float)(Math.Cos(elevation) * Math.Cos(azimuth)), (float)Math.Sin(elevation), (float)(Math.Cos(elevation) * Math.Sin(azimuth)));
             float t = 0;
-            while (t < 12f && room.Inside(at + dir * t)) t += 0.25f;
+            while (t < 12f && room.Inside(at + dir * t)) t += 0.1f;
             sum += t;
         }
         return sum;

@@ -561,6 +561,7 @@ public sealed class CityConstructor : MonoBehaviour
                 break;
             case LoadState.prepareScene:
                 Player.Instance.EnterRoom(Player.Instance.currentRoom, true);
+                CitizenBehaviour.Instance.RoutineCheck();
                 SessionData.Instance.play = true;
                 break;
         }
