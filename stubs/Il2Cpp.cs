@@ -444,8 +444,6 @@ namespace Il2CppSystem.Collections.Generic
         public TValue this[TKey key] { get => map[key]; set => map[key] = value; }
         public void Add(TKey key, TValue value) => map.Add(key, value);
         public bool ContainsKey(TKey key) => map.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => map.TryGetValue(key, out value);
-        public bool Remove(TKey key) => map.Remove(key);
         public void Clear() => map.Clear();
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => map.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => map.GetEnumerator();

@@ -335,7 +335,6 @@ namespace UnityEngine
         internal static readonly HashSet<IntPtr> Persistent = new HashSet<IntPtr>();
 
         /// <summary>Exceptions that escaped a callback; the engine logs them and goes on, as Unity does.</summary>
-        public static int CallbackErrors { get; private set; }
         public static event Action<string> ErrorLogged;
 
         internal static void Register(Object o)
@@ -448,7 +447,6 @@ namespace UnityEngine
                 try { call(b); }
                 catch (TargetInvocationException e)
                 {
-                    CallbackErrors++;
                     ErrorLogged?.Invoke($"{b.GetType().Name}: {e.InnerException}");
                 }
             }

@@ -119,7 +119,6 @@ public sealed class Player : MonoBehaviour
     private int framesInRoom;
     private bool immediate;
     internal System.Random Walk;
-    internal int RoomChanges;
 
     public void Update()
     {
@@ -141,7 +140,6 @@ public sealed class Player : MonoBehaviour
         previousRoom = currentRoom;
         currentRoom = room;
         framesInRoom = 0;
-        RoomChanges++;
         transform.position = room.middleRoomPosition;
         immediate = now;
         UpdateCulling();
@@ -371,7 +369,6 @@ public sealed class LightCullingController : MonoBehaviour
     public Il2List.List<LightController> culledLights = new Il2List.List<LightController>();
     public Il2List.List<LightController> notCulled = new Il2List.List<LightController>();
     private int cursor;
-    internal long Checked;
 
     public void Update()
     {
@@ -381,7 +378,6 @@ public sealed class LightCullingController : MonoBehaviour
         for (int i = 0; i < Math.Min(lightsToCheckPerFrame, lightsToCheck.Count); i++)
         {
             var lc = lightsToCheck[cursor++ % lightsToCheck.Count];
-            Checked++;
             bool cull = !lc.Room.isVisible || Vector3.Distance(at, lc.transform.position) > 60f;
             if (cull == lc.Culled) continue;
             lc.Culled = cull;
