@@ -41,9 +41,7 @@ namespace Il2CppInterop.Runtime
         internal static readonly Dictionary<IntPtr, int> FieldOffsets = new Dictionary<IntPtr, int>();
         private static readonly Dictionary<IntPtr, Il2CppObjectBase> objects = new Dictionary<IntPtr, Il2CppObjectBase>();
 
-        internal static unsafe IntPtr Alloc(int bytes) => (IntPtr)NativeMemoryAlloc(bytes);
-
-        private static unsafe void* NativeMemoryAlloc(int bytes) => NativeMemory.AllocZeroed((nuint)bytes);
+        internal static unsafe IntPtr Alloc(int bytes) => (IntPtr)NativeMemory.AllocZeroed((nuint)bytes);
 
         internal static ClassInfo ClassOf(Type t)
         {

@@ -230,7 +230,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => Engine.Live(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled);
+        public static Camera main => Engine.MainCamera();
     }
 
     public sealed class Light : Behaviour
@@ -329,6 +329,7 @@ namespace UnityEngine
         private static readonly object gate = new object();
         private static readonly List<Object> live = new List<Object>();
         private static readonly List<Behaviour> behaviours = new List<Behaviour>();
+        private static readonly List<Camera> cameras = new List<Camera>();
         private static readonly Dictionary<System.Type, Callbacks> callbacks = new Dictionary<System.Type, Callbacks>();
         private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
         private static float lastFrame = -1, fixedTime;
@@ -340,7 +341,11 @@ namespace UnityEngine
         internal static void Register(Object o)
         {
             o.SetAlive(true);
-            lock (gate) live.Add(o);
+            lock (gate)
+            {
+                live.Add(o);
+                if (o is Camera c) cameras.Add(c);
+            }
         }
 
         internal static void Unregister(Object o)
@@ -350,6 +355,7 @@ namespace UnityEngine
             lock (gate)
             {
                 live.Remove(o);
+                if (o is Camera cam) cameras.Remove(cam);
                 if (o is Behaviour b) behaviours.Remove(b);
                 if (o is GameObject go)
                     foreach (var c in go.Components.ToArray()) Unregister(c);
@@ -386,6 +392,12 @@ namespace UnityEngine
         {
             lock (gate)
                 return live.Where(o => type.IsInstanceOfType(o) && (includeInactive || Active(o))).ToArray();
+        }
+
+        // Kept apart from the live objects, as Unity does, so finding the main camera is cheap.
+        internal static Camera MainCamera()
+        {
+            lock (gate) return cameras.FirstOrDefault(c => c.enabled && Active(c));
         }
 
         private static bool Active(Object o) => o switch
