@@ -162,12 +162,9 @@ namespace SODPerformance
             try
             {
                 Begin("load");
-                if (Timeline.Count < 400 && __instance != null)
-                {
-                    string st = __instance.loadState.ToString();
-                    if (Timeline.Count == 0 || Timeline[Timeline.Count - 1].text != st)
-                        Timeline.Add((Elapsed(), st));
-                }
+                // A new state goes through the poll, so the previous one is closed and the new one listed once.
+                if (__instance != null && __instance.loadState.ToString() != lastState)
+                    PollState();
             }
             catch { }
         }

@@ -358,13 +358,19 @@ public class RuleTestsPure
         return s.FrameTicks - before;
     }
 
-    // A real load's timeline lists every load state once, in order, each closed with its time, frames and longest frame.
+    // A real load's timeline lists every load state once, in order, each closed with its time, frames and longest frame,
+    // also when the loading text changes as a state begins, before the next poll sees that state.
     [Fact]
     public void LoadTimelineListsEachStateOnceClosed()
     {
         World.Start();
         Assert.True(World.Until(() => !LoadProfiler.Loading, 10));
-        World.NewGame();
+        var cc = CityConstructor.NewGame(World.City, World.Seed, 120, 40);
+        Assert.True(World.Until(() =>
+        {
+            if (cc.loadState != CityConstructor.LoadState.done) cc.SetLoadingText("Loading: " + cc.loadState);
+            return cc.loadState == CityConstructor.LoadState.done;
+        }, 200));
         Assert.True(World.Until(() => !LoadProfiler.Loading, 10));
         var states = Enum.GetNames<CityConstructor.LoadState>().Where(n => n != "none" && n != "done").ToArray();
         var rows = LoadProfiler.LastTimeline.ToList();
