@@ -142,12 +142,12 @@ namespace SODPerformance
         {
             var address = Il2CppClassPointerStore<NewAddress>.NativeClassPtr;
             var floor = Il2CppClassPointerStore<NewFloor>.NativeClassPtr;
-            var target = Il2CppClassPointerStore<Interactable>.NativeClassPtr;
+            var interactable = Il2CppClassPointerStore<Interactable>.NativeClassPtr;
             var unityObject = Il2CppClassPointerStore<UnityEngine.Object>.NativeClassPtr;
             string[] names = { "Security", "Doors", "Lights" };
 
             AddrFloor = Il2CppFields.Offset(address, "floor");
-            InteractableId = Il2CppFields.Offset(target, "id");
+            InteractableId = Il2CppFields.Offset(interactable, "id");
             UnityCachedPtr = Il2CppFields.Offset(unityObject, "m_CachedPtr");
             bool ok = AddrFloor > 0 && InteractableId > 0 && UnityCachedPtr > 0;
             for (int k = 0; k < 3; k++)
@@ -219,10 +219,10 @@ namespace SODPerformance
                 if (*(nint*)(self + AddrCache[kind]) != IntPtr.Zero) return true; // already resolved, original returns it
                 // Ready must come first, because it sets listPtr, which Sync reads through Lookup.
                 if (!Ready()) return true;
-                nint id = Lookup(*(int*)(self + AddrId[kind]));
-                if (id != IntPtr.Zero)
+                nint found = Lookup(*(int*)(self + AddrId[kind]));
+                if (found != IntPtr.Zero)
                 {
-                    var it = new Interactable(id);
+                    var it = new Interactable(found);
                     SetAddr(inst, kind, it);
                     result = it;
                     Answered++;
@@ -271,10 +271,10 @@ namespace SODPerformance
             // in Floor.
             nint cached = *(nint*)(f + FloorCache[kind]);
             if (cached != IntPtr.Zero) { result = new Interactable(cached); Answered++; return false; }
-            nint id = Lookup(*(int*)(f + FloorId[kind]));
-            if (id != IntPtr.Zero)
+            nint found = Lookup(*(int*)(f + FloorId[kind]));
+            if (found != IntPtr.Zero)
             {
-                var it = new Interactable(id);
+                var it = new Interactable(found);
                 SetFloor(floor, kind, it);
                 result = it;
                 Answered++;
@@ -323,8 +323,8 @@ namespace SODPerformance
         private static unsafe bool Valid((nint ptr, nint cached) e, int id)
         {
             return e.ptr != IntPtr.Zero
-                && (IntPtr)(*(nint*)(void*)e.ptr) == e.cached
-                && *(int*)((byte*)(void*)e.ptr + InteractableId) == id;
+                && *(nint*)e.ptr == e.cached
+                && *(int*)((byte*)e.ptr + InteractableId) == id;
         }
 
         private static unsafe void Sync()
@@ -353,8 +353,8 @@ namespace SODPerformance
             // This counts as growth only if it is the same list, not shorter, and the old last
             // slot holds the same pointer. Example: 100 were indexed, now there are 105, and slot
             // 99 is unchanged, so only items 100 to 104 are added.
-            bool grew = (IntPtr)listPtr == indexedList && size >= indexedSize
-                && (indexedSize == 0 || (IntPtr)(*(nint*)((nint)(arr + ArrayData) + (nint)(long)(indexedSize - 1) * 8)) == lastIndexedItem);
+            bool grew = listPtr == indexedList && size >= indexedSize
+                && (indexedSize == 0 || *(nint*)(arr + ArrayData + (long)(indexedSize - 1) * 8) == lastIndexedItem);
             if (grew && size == indexedSize) { indexCurrent = true; return; }
 
             float now = UnityEngine.Time.realtimeSinceStartup;
@@ -369,16 +369,16 @@ namespace SODPerformance
             else { index.Clear(); Rebuilds++; }
             for (int i = from; i < size; i++)
             {
-                nint item = *(nint*)((nint)(arr + ArrayData) + (nint)((long)i * 8));
+                nint item = *(nint*)(arr + ArrayData + (long)i * 8);
                 if (item == IntPtr.Zero) continue;
-                int id = *(int*)((byte*)(void*)item + InteractableId);
+                int id = *(int*)((byte*)item + InteractableId);
                 // The first object seen for an id is kept. Later duplicates, including appended
                 // ones, are ignored.
-                if (!index.ContainsKey(id)) index[id] = (item, *(nint*)(void*)item);
+                if (!index.ContainsKey(id)) index[id] = (item, *(nint*)item);
             }
             indexedList = listPtr;
             indexedSize = size;
-            lastIndexedItem = size > 0 ? *(nint*)((nint)(arr + ArrayData) + (nint)((long)(size - 1) * 8)) : IntPtr.Zero;
+            lastIndexedItem = size > 0 ? *(nint*)(arr + ArrayData + (long)(size - 1) * 8) : IntPtr.Zero;
             if (!grew) LastRebuildMs = sw.Elapsed.TotalMilliseconds;
             indexCurrent = true;
         }
