@@ -78,7 +78,7 @@ namespace SODPerformance
             // This must run before CreateRunner, whose AddComponent needs PerfRunner known to
             // IL2CPP.
             ClassInjector.RegisterTypeInIl2Cpp<PerfRunner>();
-            log.LogInfo($"SOD Performance 1.0.0 loaded as {host}. Optimizations " +
+            log.LogInfo($"{Plugin.Name} {Plugin.Version} loaded as {host}. Optimizations " +
                         $"{(PerfConfig.OptimizationsEnabled.Value ? "ON" : "OFF")}. Keys: " +
                         $"{PerfConfig.OverlayKey.Value}=overlay, {PerfConfig.ReportKey.Value}=report, " +
                         $"{PerfConfig.ToggleKey.Value}=optimizations on/off.");

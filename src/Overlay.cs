@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-#region PerformanceCode
+
 namespace SODPerformance
 {
     /// <summary>
@@ -27,7 +27,7 @@ namespace SODPerformance
             sb.Clear();
             // The colour tags only render because both styles set richText to true.
             string state = Runner.OptimizationsOn ? "<color=#7CFC00>ON</color>" : "<color=#FF6060>OFF</color>";
-            sb.Append("<b>SOD Performance ").Append("1.0.0").Append("</b>   optimizations ").Append(state);
+            sb.Append("<b>SOD Performance ").Append(Plugin.Version).Append("</b>   optimizations ").Append(state);
             if (Runner.AutoAB)
             {
                 // Clamped at zero so a countdown that has already passed shows 0 rather than a
@@ -53,12 +53,10 @@ namespace SODPerformance
               .Append(FrameStats.P99Ms > 0f ? (1000f / FrameStats.P99Ms).ToString("0") : "-")
               .Append(" fps   worst ").Append(FrameStats.WorstWindowMs.ToString("0"))
               .Append(" ms  <color=#AAAAAA>(last ~10 s)</color>\n");
-            // The WindowAvg slots are read as 2 scripts, 3 render, 1 physics and 0 wait; this
-            // mapping must match how Phases fills them.
-            sb.Append("Frame: scripts ").Append(Phases.WindowAvg[2].ToString("0.0"))
-              .Append(" · render ").Append(Phases.WindowAvg[3].ToString("0.0"))
-              .Append(" · physics ").Append(Phases.WindowAvg[1].ToString("0.0"))
-              .Append(" · wait ").Append(Phases.WindowAvg[0].ToString("0.0")).Append(" ms\n");
+            sb.Append("Frame: scripts ").Append(Phases.WindowAvg[Phases.Scripts].ToString("0.0"))
+              .Append(" · render ").Append(Phases.WindowAvg[Phases.Render].ToString("0.0"))
+              .Append(" · physics ").Append(Phases.WindowAvg[Phases.Physics].ToString("0.0"))
+              .Append(" · wait ").Append(Phases.WindowAvg[Phases.Wait].ToString("0.0")).Append(" ms\n");
 
             sb.Append("GC ").Append(GcStats.PerMinute).Append("/min · heap ")
               .Append(GcStats.HeapUsedMb).Append('/').Append(GcStats.HeapSizeMb)
@@ -209,7 +207,7 @@ namespace SODPerformance
                 };
                 toastStyle.normal.textColor = Color.white;
             }
-            var note = $"<b>SOD Performance {"1.0.0"}</b> active  <color=#AAAAAA>{PerfConfig.OverlayKey.Value} stats · {PerfConfig.ReportKey.Value} report</color>";
+            var note = $"<b>SOD Performance {Plugin.Version}</b> active  <color=#AAAAAA>{PerfConfig.OverlayKey.Value} stats · {PerfConfig.ReportKey.Value} report</color>";
             var rect = new Rect(8f, 8f, 420f, 28f);
             // Two stacked translucent boxes give a darker backdrop than one.
             GUI.Box(rect, "");
@@ -226,4 +224,3 @@ namespace SODPerformance
         }
     }
 }
-#endregion

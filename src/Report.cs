@@ -47,7 +47,7 @@ namespace SODPerformance
         {
             // Starting capacity of 8K characters; the builder grows past that as needed.
             var sb = new StringBuilder(8 * 1024);
-            sb.AppendLine($"SOD Performance 1.0.0 report — {DateTime.Now:yyyy-MM-dd HH:mm:ss} ({(manual ? "manual" : "auto")})");
+            sb.AppendLine($"{Plugin.Name} {Plugin.Version} report — {DateTime.Now:yyyy-MM-dd HH:mm:ss} ({(manual ? "manual" : "auto")})");
             sb.AppendLine(new string('=', 78));
 
             // Shown only from the second city load of a game session onward.
@@ -126,17 +126,14 @@ namespace SODPerformance
 
             Section(sb, "Loading", () =>
             {
-                // Milliseconds per Stopwatch tick. Ticks times this give ms, and a further /1000
-                // gives seconds. At a frequency of 10,000,000 one tick is 0.0001 ms.
-                double us = 1000.0 / Stopwatch.Frequency;
                 sb.AppendLine(LoadProfiler.LastLoadSeconds >= 0
                     ? $"Last city load: {LoadProfiler.LastLoadSeconds:0.0} s (from the first loading-screen text until playable)"
                     : LoadProfiler.Loading ? $"Loading in progress: {LoadProfiler.Elapsed():0.0} s so far" : "No load measured yet in this game session.");
 
                 // Index 0 counts work done during loading and index 1 work done during play. The
                 // next line is padded so its figures line up under this one.
-                sb.AppendLine($"Room visibility trees calculated by the game  during load: main thread {LoadProfiler.GenMainCount[0]} ({LoadProfiler.GenMainTicks[0] * us / 1000.0:0.0} s, slowest {LoadProfiler.GenMainMaxTicks[0] * us:0} ms), worker threads {LoadProfiler.GenWorkerCount[0]} ({LoadProfiler.GenWorkerTicks[0] * us / 1000.0:0.0} s CPU)");
-                sb.AppendLine($"                                               during play: main thread {LoadProfiler.GenMainCount[1]} ({LoadProfiler.GenMainTicks[1] * us / 1000.0:0.0} s, slowest {LoadProfiler.GenMainMaxTicks[1] * us:0} ms), worker threads {LoadProfiler.GenWorkerCount[1]} ({LoadProfiler.GenWorkerTicks[1] * us / 1000.0:0.0} s CPU)");
+                sb.AppendLine($"Room visibility trees calculated by the game  during load: main thread {LoadProfiler.GenMainCount[0]} ({LoadProfiler.GenMainTicks[0] * Profiler.TicksToMs / 1000.0:0.0} s, slowest {LoadProfiler.GenMainMaxTicks[0] * Profiler.TicksToMs:0} ms), worker threads {LoadProfiler.GenWorkerCount[0]} ({LoadProfiler.GenWorkerTicks[0] * Profiler.TicksToMs / 1000.0:0.0} s CPU)");
+                sb.AppendLine($"                                               during play: main thread {LoadProfiler.GenMainCount[1]} ({LoadProfiler.GenMainTicks[1] * Profiler.TicksToMs / 1000.0:0.0} s, slowest {LoadProfiler.GenMainMaxTicks[1] * Profiler.TicksToMs:0} ms), worker threads {LoadProfiler.GenWorkerCount[1]} ({LoadProfiler.GenWorkerTicks[1] * Profiler.TicksToMs / 1000.0:0.0} s CPU)");
 
                 sb.AppendLine($"Room visibility cache ({(CullingCache.Enabled ? "on" : "off")}, city key {CullingCache.Key}): {CullingCache.Count} rooms cached ({CullingCache.Loaded} loaded from disk, {CullingCache.Captured} captured this session)");
                 sb.AppendLine($"  used instead of calculating: {CullingCache.Hits} (during load {CullingCache.HitsDuringLoad}), pre-filled {CullingCache.Prefilled}, misses {CullingCache.Misses}, "
@@ -145,7 +142,7 @@ namespace SODPerformance
                 // over their sum. When neither happened the average prints 0.00 instead of
                 // dividing by zero.
                 int applied = CullingCache.Hits + CullingCache.Prefilled;
-                sb.AppendLine($"  average apply {(applied > 0 ? CullingCache.ApplyTicks * us / applied : 0):0.00} ms per room; self-check after apply: {CullingCache.SelfCheckOk} identical, {CullingCache.SelfCheckBad} different; saved {CullingCache.Saves}x (last {CullingCache.LastSaveMs:0} ms)");
+                sb.AppendLine($"  average apply {(applied > 0 ? CullingCache.ApplyTicks * Profiler.TicksToMs / applied : 0):0.00} ms per room; self-check after apply: {CullingCache.SelfCheckOk} identical, {CullingCache.SelfCheckBad} different; saved {CullingCache.Saves}x (last {CullingCache.LastSaveMs:0} ms)");
 
                 // After a finished load this shows the last complete timeline. Before that it
                 // shows whatever the current load has recorded so far.
@@ -218,9 +215,8 @@ namespace SODPerformance
             Section(sb, "Where the frame time goes (avg ms per frame while playing)", () =>
             {
                 sb.AppendLine("                          optimizations OFF     optimizations ON");
-                // Only the first four phases are listed. Their order matches the
-                // wait/physics/scripts/render legend below.
-                for (int i = 0; i < 4; i++)
+                // Their order matches the wait/physics/scripts/render legend below.
+                for (int i = 0; i < Phases.Count; i++)
                     Row(sb, Phases.Names[i], Ms(Phases.SesAvg(0, i)), Ms(Phases.SesAvg(1, i)));
                 // Average fixed steps per frame. A state with no frames shows "-" instead of
                 // dividing by zero.
@@ -233,9 +229,9 @@ namespace SODPerformance
 
             Section(sb, "Garbage collector (game heap)", () =>
             {
-                double onMin = FrameStats.SumMs[0] / 60000.0, offMin = FrameStats.SumMs[1] / 60000.0;
+                double offMin = FrameStats.SumMs[0] / 60000.0, onMin = FrameStats.SumMs[1] / 60000.0;
                 Row(sb, "collections", GcStats.SesCollections[0].ToString(), GcStats.SesCollections[1].ToString());
-                Row(sb, "per minute", onMin > 0 ? (GcStats.SesCollections[0] / onMin).ToString("0.0") : "-", offMin > 0 ? (GcStats.SesCollections[1] / offMin).ToString("0.0") : "-");
+                Row(sb, "per minute", offMin > 0 ? (GcStats.SesCollections[0] / offMin).ToString("0.0") : "-", onMin > 0 ? (GcStats.SesCollections[1] / onMin).ToString("0.0") : "-");
                 sb.AppendLine($"Heap used {GcStats.HeapUsedMb} MB of {GcStats.HeapSizeMb} MB; mode {GcStats.Mode}; incremental {GcStats.Incremental} (slice {GcStats.SliceNs / 1000} µs)");
                 sb.AppendLine($"Allocation rate while playing: {QuietGc.Rate}; heap used right after the last collection: {(QuietGc.UsedAfterGcMb >= 0 ? QuietGc.UsedAfterGcMb + " MB" : "-")}");
             });
@@ -246,7 +242,7 @@ namespace SODPerformance
             {
                 sb.AppendLine($"{SlowSeconds.Total} slow seconds this session. Columns: fps, wait/physics/scripts/render ms per frame, AI veryHigh tier count, visible citizens, top costs (ms per frame).");
                 foreach (var e in SlowSeconds.Recent)
-                    sb.AppendLine($"  {e.Time:HH:mm:ss} {e.Fps,5:0.0} fps | {e.Phases[0]:0} / {e.Phases[1]:0} / {e.Phases[2]:0} / {e.Phases[3]:0} | vH {e.VeryHigh}, vis {e.Visible} | {e.Top}");
+                    sb.AppendLine($"  {e.Time:HH:mm:ss} {e.Fps,5:0.0} fps | {e.Phases[Phases.Wait]:0} / {e.Phases[Phases.Physics]:0} / {e.Phases[Phases.Scripts]:0} / {e.Phases[Phases.Render]:0} | vH {e.VeryHigh}, vis {e.Visible} | {e.Top}");
             });
 
             Section(sb, $"Stutters (frames over {PerfConfig.SpikeThresholdMs.Value:0} ms)", () =>
