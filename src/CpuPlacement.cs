@@ -537,7 +537,7 @@ namespace SODPerformance
             };
             Array.Copy(Phases.Last, s.Phases, Phases.Count);
 
-            // What the profiler says ran this frame. A non-nested surface dominating is a script, and the label is
+            // What the profiler says ran this frame. A non-nested section dominating is a script, and the label is
             // the system that registered it; that is far more specific than "scripts ran long".
             double topTop = 0, topNested = 0;
             string whoTop = null, whoNested = null;
@@ -598,8 +598,7 @@ namespace SODPerformance
         internal static string Describe(Spike s)
         {
             var sb = new System.Text.StringBuilder();
-            // ARM is state 1 and prints as ON.
-            sb.Append($"{s.Time:HH:mm:ss} {(s.State == ARM ? "ON " : "OFF")} {s.FrameMs,6:0} ms  {s.Cause}");
+            sb.Append($"{s.Time:HH:mm:ss} {(s.State == StateOn ? "ON " : "OFF")} {s.FrameMs,6:0} ms  {s.Cause}");
             sb.Append($"  | wait {s.Phases[Phases.Wait]:0} phys {s.Phases[Phases.Physics]:0} ({s.FixedSteps} steps) scripts {s.Phases[Phases.Scripts]:0} render {s.Phases[Phases.Render]:0}");
             if (s.GcCollections > 0)
                 sb.Append($" | GC x{s.GcCollections}");
@@ -610,7 +609,7 @@ namespace SODPerformance
             return sb.ToString();
         }
 
-        private const int ARM = 1;
+        private const int StateOn = 1;
     }
 
     // Catches an individual AI decision or movement call that takes long enough to be worth a line, and names the

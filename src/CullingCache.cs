@@ -470,8 +470,8 @@ internal static class CullingCache
                 {
                     continue;
                 }
-                AddRoom(((NewGameLocation)s).nullRoom);
-                var gr = ((NewGameLocation)s).rooms;
+                AddRoom(s.nullRoom);
+                var gr = s.rooms;
                 if (gr != null)
                 {
                     for (int j = 0; j < gr.Count; j++)

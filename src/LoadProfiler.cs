@@ -187,7 +187,7 @@ namespace SODPerformance
                 // The finished load is copied because Timeline is cleared at the next Begin.
                 LastTimeline.Clear();
                 LastTimeline.AddRange(Timeline);
-                Plugin.L.LogInfo($"City load took {LastLoadSeconds:0.0} s (culling trees generated during load: main thread {GenMainCount[0]} in {GenMainTicks[0] * 1000.0 / Stopwatch.Frequency / 1000.0:0.0} s, worker threads {GenWorkerCount[0]}; from cache {CullingCache.HitsDuringLoad}).");
+                Plugin.L.LogInfo($"City load took {LastLoadSeconds:0.0} s (culling trees generated during load: main thread {GenMainCount[0]} in {GenMainTicks[0] / (double)Stopwatch.Frequency:0.0} s, worker threads {GenWorkerCount[0]}; from cache {CullingCache.HitsDuringLoad}).");
             }
         }
 

@@ -58,7 +58,7 @@ namespace SODPerformance
         private static bool execImmediate;
         private static bool processing;
         private static long visStart;
-        private static bool visVal;
+        private static bool visShow;
 
         internal static void Install(Harmony harmony)
         {
@@ -207,12 +207,12 @@ namespace SODPerformance
             lastSkipped = !proceed;
             if (proceed)
             {
-                // Only the outermost call opens the timing interval. visVal records that call's
+                // Only the outermost call opens the timing interval. visShow records that call's
                 // direction.
                 if (visDepth++ == 0)
                 {
-                    visStart = System.Diagnostics.Stopwatch.GetTimestamp();
-                    visVal = __0;
+                    visStart = Stopwatch.GetTimestamp();
+                    visShow = __0;
                 }
             }
             return proceed;
@@ -237,11 +237,11 @@ namespace SODPerformance
             if (--visDepth == 0)
             {
                 // Example: 30,000 ticks at 10,000,000 ticks/s is 3 ms.
-                double ms = (System.Diagnostics.Stopwatch.GetTimestamp() - visStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
-                int b = visVal ? 1 : 0;
+                double ms = (Stopwatch.GetTimestamp() - visStart) * 1000.0 / Stopwatch.Frequency;
+                int b = visShow ? 1 : 0;
                 SetVisibleMs[b] += ms;
                 SetVisibleCalls[b]++;
-                if (visVal)
+                if (visShow)
                 {
                     if (ms > WorstShowMs)
                         WorstShowMs = ms;
@@ -330,7 +330,7 @@ namespace SODPerformance
             float maxDelay = Math.Max(0.05f, PerfConfig.ShowMaxDelayMs.Value / 1000f);
             double budget = Math.Max(1.0, PerfConfig.ShowBudgetMs.Value);
             // Unthrottled when show deferral is off, so the remaining shows all run now.
-            bool huge = !ShowEnabledNow;
+            bool unthrottled = !ShowEnabledNow;
 
             showBatch.Clear();
             foreach (var kv in pendingShow)
@@ -360,7 +360,7 @@ namespace SODPerformance
                     long at = Stopwatch.GetTimestamp();
                     // continue, not break: a skipped show stays queued, and later overdue rooms
                     // can still use the hard deadline. The first show of a call always runs.
-                    if (!huge && done > 0 && at >= (forced ? hardDeadline : deadline))
+                    if (!unthrottled && done > 0 && at >= (forced ? hardDeadline : deadline))
                         continue;
                     NewRoom room = p.Room;
                     // Removed before the visibility check, so a destroyed or already visible room

@@ -19,7 +19,7 @@ namespace SODPerformance;
 internal static class ShadowTuning
 {
     /// <summary>
-    /// -1 and int.MinValue mean nothing has been applied yet, so the first Tick takes the live
+    /// -1 and int.MinValue mean nothing has been applied yet, so the first Tick takes the liveMult
     /// values as the game's own.
     /// </summary>
     static float gameMult = -1, appliedMult = -1;
@@ -39,35 +39,35 @@ internal static class ShadowTuning
         var g = Game.Instance;
         if (g == null) return;
 
-        var live = g.shadowFadeDistanceMultiplier;
+        var liveMult = g.shadowFadeDistanceMultiplier;
         // Any gap over 0.0001 from what was last written counts as the game's change. For example,
         // the game sets 2.0 and scale 0.5 writes 1.0; reading 1.0 next frame keeps gameMult at
         // 2.0.
-        if (appliedMult < 0 || Math.Abs(live - appliedMult) > 0.0001f) gameMult = live;  // the game's own change
+        if (appliedMult < 0 || Math.Abs(liveMult - appliedMult) > 0.0001f) gameMult = liveMult;  // the game's own change
 
         float scale = optimizationsOn
             ? Math.Max(0.10f, Math.Min(1.0f, PerfConfig.ShadowDistanceScale.Value))
             : 1.0f;
-        float want = gameMult * scale;
+        float wantMult = gameMult * scale;
         // The refresh searches every LightController, so it runs only when the value actually has
         // to change.
-        if (Math.Abs(live - want) > 0.0001f)
+        if (Math.Abs(liveMult - wantMult) > 0.0001f)
         {
-            g.shadowFadeDistanceMultiplier = want;
+            g.shadowFadeDistanceMultiplier = wantMult;
             RefreshLights();
         }
         // Recorded even when nothing was written, so next frame compares against it.
-        appliedMult = want;
+        appliedMult = wantMult;
 
-        var mu = g.maxUpdateDynamicShadowsPerFrame;
-        if (appliedMaxUpdates == int.MinValue || mu != appliedMaxUpdates) gameMaxUpdates = mu;
+        var liveUpdates = g.maxUpdateDynamicShadowsPerFrame;
+        if (appliedMaxUpdates == int.MinValue || liveUpdates != appliedMaxUpdates) gameMaxUpdates = liveUpdates;
 
         int cap = PerfConfig.MaxShadowUpdatesPerFrame.Value;
         // A cap of 0 is applied as zero updates per frame; only a negative cap keeps the game's
         // value.
-        int want2 = optimizationsOn && cap >= 0 ? cap : gameMaxUpdates;
-        if (mu != want2) g.maxUpdateDynamicShadowsPerFrame = want2;
-        appliedMaxUpdates = want2;
+        int wantUpdates = optimizationsOn && cap >= 0 ? cap : gameMaxUpdates;
+        if (liveUpdates != wantUpdates) g.maxUpdateDynamicShadowsPerFrame = wantUpdates;
+        appliedMaxUpdates = wantUpdates;
     }
 
     // Lights take the multiplier when their fade distances are updated, so every set-up
