@@ -19,7 +19,7 @@ namespace SODPerformance;
 internal static class ShadowTuning
 {
     /// <summary>
-    /// -1 and int.MinValue mean nothing has been applied yet, so the first Tick takes the liveMult
+    /// -1 and int.MinValue mean nothing has been applied yet, so the first Tick takes the live
     /// values as the game's own.
     /// </summary>
     static float gameMult = -1, appliedMult = -1;
