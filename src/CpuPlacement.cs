@@ -539,8 +539,8 @@ namespace SODPerformance
 
             // What the profiler says ran this frame. A non-nested section dominating is a script, and the label is
             // the system that registered it; that is far more specific than "scripts ran long".
-            double topTop = 0, topNested = 0;
-            string whoTop = null, whoNested = null;
+            double topLevelMs = 0, nestedMs = 0;
+            string topLevelName = null, nestedName = null;
             if (Profiler.Installed)
             {
                 foreach (var sec in Profiler.Active)
@@ -548,8 +548,8 @@ namespace SODPerformance
                     double f = Profiler.FrameTicksOf(sec.Id) * Profiler.TicksToMs;
                     if (f >= 1.0)
                         s.TopSections.Add((sec.Label.Trim(), f));
-                    if (!sec.Nested && f > topTop) { topTop = f; whoTop = sec.Label.Trim(); }
-                    if (sec.Nested && f > topNested) { topNested = f; whoNested = sec.Label.Trim(); }
+                    if (!sec.Nested && f > topLevelMs) { topLevelMs = f; topLevelName = sec.Label.Trim(); }
+                    if (sec.Nested && f > nestedMs) { nestedMs = f; nestedName = sec.Label.Trim(); }
                 }
                 // Only sections of at least 1 ms were kept; of those the four largest are shown.
                 s.TopSections = s.TopSections.OrderByDescending(x => x.Ms).Take(4).ToList();
@@ -562,10 +562,10 @@ namespace SODPerformance
             // phase only explains something when nothing else is loaded.
             if (s.GcCollections > 0)
                 s.Cause = "garbage collection (GC)";
-            else if (whoTop != null && topTop >= ms * 0.4)
-                s.Cause = "script: " + whoTop;
-            else if (whoNested != null && topNested >= ms * 0.4)
-                s.Cause = "script: " + whoNested;
+            else if (topLevelName != null && topLevelMs >= ms * 0.4)
+                s.Cause = "script: " + topLevelName;
+            else if (nestedName != null && nestedMs >= ms * 0.4)
+                s.Cause = "script: " + nestedName;
             else if (s.FixedSteps >= 4 && s.Phases[Phases.Physics] >= ms * 0.4)
                 s.Cause = "physics catch-up";
             else
@@ -597,7 +597,7 @@ namespace SODPerformance
 
         internal static string Describe(Spike s)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.Append($"{s.Time:HH:mm:ss} {(s.State == StateOn ? "ON " : "OFF")} {s.FrameMs,6:0} ms  {s.Cause}");
             sb.Append($"  | wait {s.Phases[Phases.Wait]:0} phys {s.Phases[Phases.Physics]:0} ({s.FixedSteps} steps) scripts {s.Phases[Phases.Scripts]:0} render {s.Phases[Phases.Render]:0}");
             if (s.GcCollections > 0)
