@@ -6,7 +6,7 @@ namespace SODPerformance.Tests;
 
 public class LoadTests
 {
-    // J1: the load line, the install lines, every setting in the file, and a second copy stays off.
+    // The load line, the install lines, every setting in the file, and a second copy stays off.
     [Fact]
     public void LoadLogsWritesEverySettingAndASecondCopyStaysOff()
     {

@@ -27,7 +27,7 @@ public class RuleTestsPure
         "[Rooms]\nContentBudgetMs = 6\nContentBudgetBusyMs = 10\n\n" +
         "[Profiler]\nAutoABSeconds = 30\nEnabled = true\nCatchAiSpikes = true\nCatchMovementSpikes = true\nSamplingProfiler = true\nAutoReportSeconds = 60\n";
 
-    // J2: an old file's edited values are read, kept in range, migrated to version 9 and written back.
+    // An old file's edited values are read, kept in range, migrated to version 9 and written back.
     [Fact]
     public void OldSettingsFileIsReadClampedMigratedAndWrittenBack()
     {

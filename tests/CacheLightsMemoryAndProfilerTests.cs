@@ -10,9 +10,9 @@ using Xunit;
 
 namespace SODPerformance.Tests;
 
-public class JobTestsB
+public class CacheLightsMemoryAndProfilerTests
 {
-    // J12: a load of a city saves its trees to disk, and the next load of that city uses them instead of calculating.
+    // A load of a city saves its trees to disk, and the next load of that city uses them instead of calculating.
     [Fact]
     public void RoomCacheOfOneLoadIsUsedByTheNext()
     {
@@ -31,7 +31,7 @@ public class JobTestsB
         Assert.Matches(@"self-check after apply: [1-9]\d* identical, 0 different", report);
     }
 
-    // J13: rooms' lights and cameras get their breakers from the index, and the report counts them.
+    // Rooms' lights and cameras get their breakers from the index, and the report counts them.
     [Fact]
     public void BreakerIndexAnswersTheRoomsLookups()
     {
@@ -41,7 +41,7 @@ public class JobTestsB
         Assert.Matches(@"Breaker lookup index: on, answered [1-9]\d*, .* index rebuilds [1-9]\d* .*, appends [1-9]", World.Report());
     }
 
-    // J13: the index answers exactly the breakers the game's own search finds (the address's own, else its floor's).
+    // The index answers exactly the breakers the game's own search finds (the address's own, else its floor's).
     [Fact]
     public void BreakerIndexAgreesWithTheGamesSearch()
     {
@@ -72,7 +72,7 @@ public class JobTestsB
         }
     }
 
-    // J14: fade multiplier scaled with lights refreshed, shadow updates overridden, other lights capped; OFF puts the game's values back.
+    // Fade multiplier scaled with lights refreshed, shadow updates overridden, other lights capped; OFF puts the game's values back.
     [Fact]
     public void ShadowsAreTunedWhileOnAndRestoredWhenOff()
     {
@@ -111,7 +111,7 @@ public class JobTestsB
         }
     }
 
-    // J14: the cap only lowers: a light already nearer keeps its distance, a light without shadows is left alone.
+    // The cap only lowers: a light already nearer keeps its distance, a light without shadows is left alone.
     [Fact]
     public void OtherLightCapOnlyLowersShadowCasters()
     {
@@ -134,7 +134,7 @@ public class JobTestsB
         }
     }
 
-    // J15: LightChecksPerFrame overrides the game's 10 (-1 leaves it), stack traces stripped while on (errors only when asked), restored when off.
+    // LightChecksPerFrame overrides the game's 10 (-1 leaves it), stack traces stripped while on (errors only when asked), restored when off.
     [Fact]
     public void LightChecksAndStackTracesFollowSettings()
     {
@@ -175,7 +175,7 @@ public class JobTestsB
         }
     }
 
-    // J16: GcSliceMs sets the incremental slice and 0 puts back the game's; a value someone else sets becomes the one to restore.
+    // GcSliceMs sets the incremental slice and 0 puts back the game's; a value someone else sets becomes the one to restore.
     [Fact]
     public void GcSliceIsSetAndRestored()
     {
@@ -202,7 +202,7 @@ public class JobTestsB
         }
     }
 
-    // J16: CollectWhilePaused collects once a pause, only after 0.75 s, and not again however long the pause lasts.
+    // CollectWhilePaused collects once a pause, only after 0.75 s, and not again however long the pause lasts.
     [Fact]
     public void QuietGcCollectsOncePerPause()
     {
@@ -226,7 +226,7 @@ public class JobTestsB
         }
     }
 
-    // J16: TrashTrickle runs the game's cleanup once the trash is more than 10 over the game's limit of 250.
+    // TrashTrickle runs the game's cleanup once the trash is more than 10 over the game's limit of 250.
     [Fact]
     public void TrashTrickleCleansUpOverTheLimit()
     {
@@ -250,7 +250,7 @@ public class JobTestsB
         }
     }
 
-    // J17: off Windows the CPU placement reports why and never touches the process.
+    // Off Windows the CPU placement reports why and never touches the process.
     [Fact]
     public void CpuPlacementSaysNotWindows()
     {
@@ -261,7 +261,7 @@ public class JobTestsB
         Assert.Equal(0, CpuPlacement.Switches);
     }
 
-    // J18: the profiler times the game's sections and lists them in the overlay and the report.
+    // The profiler times the game's sections and lists them in the overlay and the report.
     [Fact]
     public void ProfilerTimesSectionsForOverlayAndReport()
     {
@@ -285,7 +285,7 @@ public class JobTestsB
         Assert.Matches(@"## Script cost per frame[^\n]*\n(.*\n)*AI scheduler +CitizenBehaviour\.Update +\d+\.\d{3} +\d+\.\d +\d", World.Report());
     }
 
-    // J18: frames over SpikeThresholdMs are counted as stutters by cause, and the report's table lists each cause.
+    // Frames over SpikeThresholdMs are counted as stutters by cause, and the report's table lists each cause.
     [Fact]
     public void StuttersAreCountedByCause()
     {
@@ -310,7 +310,7 @@ public class JobTestsB
         }
     }
 
-    // J18: with AiSpikeMs 0 every AI decision is caught, and the report lists them by goal / action.
+    // With AiSpikeMs 0 every AI decision is caught, and the report lists them by goal / action.
     [Fact]
     public void SlowAiDecisionsAreListedByGoalAndAction()
     {
@@ -335,7 +335,7 @@ public class JobTestsB
         }
     }
 
-    // J18: a whole second under 45 fps is recorded as a slow second and listed in the report.
+    // A whole second under 45 fps is recorded as a slow second and listed in the report.
     [Fact]
     public void SlowSecondIsRecorded()
     {
@@ -357,7 +357,7 @@ public class JobTestsB
         Assert.Matches(@"\d\d:\d\d:\d\d +\d+\.\d fps \|", report);
     }
 
-    // J19: the city load is timed in the log, and the report's timeline lists the load steps in order.
+    // The city load is timed in the log, and the report's timeline lists the load steps in order.
     [Fact]
     public void LoadIsTimedStepByStep()
     {
@@ -369,7 +369,7 @@ public class JobTestsB
         Assert.Equal(new[] { "generateStreets", "generateBuildings", "generateRooms", "generateCitizens", "connectRooms", "setupBreakers", "calculateCulling", "prepareScene" }, steps);
     }
 
-    // J20: off Windows the sampling profiler stays off, logs why once, and the report says why.
+    // Off Windows the sampling profiler stays off, logs why once, and the report says why.
     [Fact]
     public void SamplingProfilerSaysWhyItIsOff()
     {
@@ -380,7 +380,7 @@ public class JobTestsB
         Assert.Matches(@"## Where the main thread's time goes \(sampling profiler\)\r?\nSampling profiler off: not Windows", World.Report());
     }
 
-    // J21: off Windows the fast preset compare stays off, logs why once, and the report shows it with 0 comparisons.
+    // Off Windows the fast preset compare stays off, logs why once, and the report shows it with 0 comparisons.
     [Fact]
     public void FastPresetCompareSaysWhyItIsOff()
     {

@@ -7,9 +7,9 @@ using Xunit;
 
 namespace SODPerformance.Tests;
 
-// Jobs J3–J11. Dispose is each test's finally: it puts back the settings changed through Set and
+// Dispose is each test's finally: it puts back the settings changed through Set and
 // the runner flags, and leaves the optimizations ON with the game playing and awake.
-public class JobTestsA : IDisposable
+public class KeysAiAndRoomsTests : IDisposable
 {
     private readonly List<Action> undo = new();
     private readonly bool overlayWas = Runner.OverlayVisible;
@@ -41,7 +41,7 @@ public class JobTestsA : IDisposable
     private static string Drawn => Regex.Replace(string.Join("\n", GUI.Drawing), "<[^>]+>", "");
     private static long Num(string text, string pattern) => long.Parse(Regex.Match(text, pattern).Groups[1].Value);
 
-    // J3: F8 shows the panel with every block, F8 hides it; the toast shows only while hidden and in time.
+    // F8 shows the panel with every block, F8 hides it; the toast shows only while hidden and in time.
     [Fact]
     public void OverlayKeyShowsAndHidesThePanelAndTheToastShowsWhileHidden()
     {
@@ -63,7 +63,7 @@ public class JobTestsA : IDisposable
         Assert.Empty(GUI.Drawing);
     }
 
-    // J4: F7 writes a stamped report with every section filled; AutoReportSeconds rewrites report-latest.txt once per second of play.
+    // F7 writes a stamped report with every section filled; AutoReportSeconds rewrites report-latest.txt once per second of play.
     [Fact]
     public void ReportKeyWritesEverySectionAndAutoReportRewritesLatest()
     {
@@ -93,7 +93,7 @@ public class JobTestsA : IDisposable
         (Cb.AITicksPerFrame, Game.Instance.shadowFadeDistanceMultiplier, LightCullingController.Instance.lightsToCheckPerFrame,
          GarbageCollector.incrementalTimeSliceNanoseconds, Application.GetStackTraceLogType(LogType.Log));
 
-    // J5: F10 puts every game value back while OFF and applies the settings again when ON.
+    // F10 puts every game value back while OFF and applies the settings again when ON.
     [Fact]
     public void ToggleKeyRestoresTheGamesValuesAndReappliesThem()
     {
@@ -116,7 +116,7 @@ public class JobTestsA : IDisposable
         Assert.Equal(on, GameValues());
     }
 
-    // J5: auto A/B switches by itself until F10 stops it, both columns fill, and fast-forward is not measured.
+    // Auto A/B switches by itself until F10 stops it, both columns fill, and fast-forward is not measured.
     [Fact]
     public void AutoABSwitchesFillsBothColumnsAndFastForwardIsLeftOut()
     {
@@ -147,7 +147,7 @@ public class JobTestsA : IDisposable
         Assert.False(SessionData.Instance.Sleeping);
     }
 
-    // J6: each BudgetMode sets the game's AITicksPerFrame, and the report states the applied budget.
+    // Each BudgetMode sets the game's AITicksPerFrame, and the report states the applied budget.
     [Fact]
     public void BudgetModesSetTheGamesAiTicksPerFrame()
     {
@@ -170,7 +170,7 @@ public class JobTestsA : IDisposable
         }
     }
 
-    // J7: over budget the scheduler stops early, the game's limit is back after it, and the report counts the cut frames.
+    // Over budget the scheduler stops early, the game's limit is back after it, and the report counts the cut frames.
     [Fact]
     public void AiTimeBudgetCutsTheQueueAndPutsTheLimitBack()
     {
@@ -190,7 +190,7 @@ public class JobTestsA : IDisposable
         Assert.True(Num(World.Report(), @"stopped the AI queue early: (\d+)") >= cuts + 5);
     }
 
-    // J8: far citizens move through the stagger, not the game's bulk ticks; switched off, the game's bulk ticks return.
+    // Far citizens move through the stagger, not the game's bulk ticks; switched off, the game's bulk ticks return.
     [Fact]
     public void FarMovementIsStaggeredAndTheGameMovesThemWhenOff()
     {
@@ -224,7 +224,7 @@ public class JobTestsA : IDisposable
 
     private static NewRoom Street(int i) => CityData.Instance.streetDirectory[i].rooms[0];
 
-    // J9: hides and far shows of a room change are deferred, then all carried out: the rooms end as the game's tree wants.
+    // Hides and far shows of a room change are deferred, then all carried out: the rooms end as the game's tree wants.
     [Fact]
     public void RoomHidesAndFarShowsAreSpreadAndAllCarriedOut()
     {
@@ -255,7 +255,7 @@ public class JobTestsA : IDisposable
         return Enumerable.Range(0, rooms.Count).Select(i => rooms[i]).FirstOrDefault(r => r.Size.x > 0 && !r.ContentsLoaded && !r.isVisible);
     }
 
-    // J10: the loader loads a shown room's contents while holding the game's queue, and hands it back when turned off.
+    // The loader loads a shown room's contents while holding the game's queue, and hands it back when turned off.
     [Fact]
     public void RoomContentsAreLoadedByTheLoaderAndHandedBackWhenOff()
     {
@@ -274,7 +274,7 @@ public class JobTestsA : IDisposable
         Assert.Equal(1, pool.roomsLoadedPerFrame);
     }
 
-    // J11: occlusion asked for inside a room change runs on the next frame instead; switched off, it runs in place.
+    // Occlusion asked for inside a room change runs on the next frame instead; switched off, it runs in place.
     [Fact]
     public void SoundOcclusionIsDeferredOutOfRoomChanges()
     {
